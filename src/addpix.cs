@@ -134,11 +134,11 @@ class Addpix //add images to a LibreOffice Calc spreadsheet
             if (partyp.Length == 4 && partyp == "-img" && npar + 1 < ppqargs.Length)
             {
 
-                // Any trailing backslashes are trimmed and exactly one is added back, so file
+                // Any trailing separators are trimmed and exactly one is added back, so file
                 // paths can be built as folderPath + name whether or not the user typed the
                 // separator.
-                folderPath = ppqargs[npar + 1].TrimEnd('\\');
-                folderPath = folderPath + '\\';
+                folderPath = ppqargs[npar + 1].TrimEnd(Path.DirectorySeparatorChar);
+                folderPath = folderPath + Path.DirectorySeparatorChar;
                 ++npar;
                 continue;
             }
