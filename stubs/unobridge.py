@@ -10,8 +10,6 @@ reflection = local.ServiceManager.createInstanceWithContext("com.sun.star.reflec
 
 
 def encode(value):
-    if isinstance(value, uno.Any):
-        return encode(value.value)
     if type(value).__name__ == "pyuno":
         objects[len(objects) + 1] = value
         return {"$o": len(objects)}
