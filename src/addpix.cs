@@ -579,7 +579,9 @@ class Addpix //add images to a LibreOffice Calc spreadsheet
                         // Column indices are zero-based, so column J is 9 and maps to 'a', K to
                         // 'b' and so on; for example a shape anchored in row 5, column K, on item
                         // MD0123 gets the name "md0123b".
-                        Img.pqnam = pqitm.pqitem.ToLower() + "abcd"[Img.ncol - 9]; //columns start with J
+                        // A shape outside columns J to M gets no name and is removed as having no file.
+                        if (Img.ncol >= 9 && Img.ncol <= 12)
+                            Img.pqnam = pqitm.pqitem.ToLower() + "abcd"[Img.ncol - 9]; //columns start with J
                         break;
                     }
 
@@ -602,6 +604,10 @@ class Addpix //add images to a LibreOffice Calc spreadsheet
                         Console.WriteLine("  duplicate shape named '" + Img.pqnam + "'");
                         break;
                     }
+
+                //a duplicate is removed below and takes no further part
+
+                if (Imgju.Contains(ImgXS)) continue;
 
                 //get the image's pixel size
 
@@ -636,7 +642,7 @@ class Addpix //add images to a LibreOffice Calc spreadsheet
 
             //create new images for image files found that are missing from the spreadsheet
 
-            int nshap1 = Imgs.Count - Imgju.Count;
+            int nshap1 = Imgs.Count;
 
             int nrest = 0;
             foreach (string pqfils2 in pqfils)
@@ -779,8 +785,9 @@ class Addpix //add images to a LibreOffice Calc spreadsheet
                     // getAnchor returns that cell on a later run.
                     props.setPropertyValue("Anchor", new Any(typeof(XCell), xCell));
 
-                    //repeat refind for newly created and added shape
-                    for (int j = 0; j < xShapes.getCount(); j++)
+                    //repeat refind for newly created and added shape, from the last one added:
+                    //an older shape that is to be removed may hold the same name
+                    for (int j = xShapes.getCount() - 1; j >= 0; j--)
                     {
                         XShape Imgjk = (XShape)xShapes.getByIndex(j).Value;
 
@@ -798,6 +805,7 @@ class Addpix //add images to a LibreOffice Calc spreadsheet
                     System.Drawing.Image pqih = System.Drawing.Image.FromFile(folderPath + Img.pqnam + ".jpg");
                     Img.Szg.Height = pqih.Height;
                     Img.Szg.Width = pqih.Width;
+                    pqih.Dispose();
 
                     //Img and cell positions not accessible till picture exists and is renamed, and they will be default
 
@@ -854,6 +862,7 @@ class Addpix //add images to a LibreOffice Calc spreadsheet
                     Console.Write("    image '" + Img.pqnam + "'");
 
                 System.Drawing.Image pqih = System.Drawing.Image.FromFile(folderPath + Img.pqnam + ".jpg");
+                pqih.Dispose();
 
                 XSpreadsheet xSheet = (XSpreadsheet)xDataSheet;
                 XCell xCell = xSheet.getCellByPosition(Img.ncol, Img.nrow);

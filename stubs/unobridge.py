@@ -61,7 +61,10 @@ def main():
     for line in sys.stdin:
         call = json.loads(line)
         try:
-            result = uno.invoke(objects[call["o"]], call["m"], decode(call["a"]))
+            if call["m"] == "Equals":  # System.Object.Equals on a proxy: the same UNO object
+                result = objects[call["o"]] == decode(call["a"][0])
+            else:
+                result = uno.invoke(objects[call["o"]], call["m"], decode(call["a"]))
             answer = {"r": encode(result)}
         except Exception as error:
             answer = {"e": getattr(error, "typeName", type(error).__name__),

@@ -236,7 +236,26 @@ public class AddpixTests : IDisposable
         Assert.Contains("wrong shape name for shape at K2", output);
         Assert.Contains("duplicate shape named 'md0002a'", output);
         Assert.Contains("shape 'md0002a' deleted", output);
+        Assert.Contains("  1 shape image updated", output);
         Assert.Equal(valid, Names(ods));
+    }
+
+    [Fact]
+    public void APictureOutsideColumnsJToMIsRemovedAndItsFileAddedAgainInItsCell()
+    {
+        Run();
+        EditContent(text =>
+        {
+            //the picture of J2 moves into the empty cell I2
+            Match m = Regex.Match(text, "<table:table-cell/><table:table-cell>(<draw:frame[^>]*draw:name=\"md0001a\".*?</draw:frame>)</table:table-cell>");
+            return text.Replace(m.Value, "<table:table-cell>" + m.Groups[1].Value + "</table:table-cell><table:table-cell/>");
+        });
+        string output = Run().Out;
+        Assert.Contains("wrong shape name for shape at I2", output);
+        Assert.Contains("1 shape removed", output);
+        Frame f = Frames(ods).Single(f => f.Name == "md0001a");
+        Assert.Equal((9, 1), (f.Col, f.Row));
+        Assert.True(Math.Abs(f.W - f.CellW) < 0.1 || Math.Abs(f.H - f.CellH) < 0.1, "md0001a fills neither axis");
     }
 
     //pixel width and height from a JPEG's start-of-frame segment
