@@ -253,7 +253,7 @@ public class AddpixTests : IDisposable
         string output = Run().Out;
         Assert.Contains("wrong shape name for shape at I2", output);
         Assert.Contains("1 shape removed", output);
-        Frame f = Frames(ods).Single(f => f.Name == "md0001a");
+        Frame f = Frames(ods).Single(frame => frame.Name == "md0001a");
         Assert.Equal((9, 1), (f.Col, f.Row));
         Assert.True(Math.Abs(f.W - f.CellW) < 0.1 || Math.Abs(f.H - f.CellH) < 0.1, "md0001a fills neither axis");
     }
