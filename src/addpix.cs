@@ -214,7 +214,7 @@ class Addpix //add images to a LibreOffice Calc spreadsheet
 
         //initialize in a modified version of basedefsLIBRE 
 
-        bool lfile = lread;
+        bool lfile;
         bool lupdt = false; //set to true when spreadsheet changed and needs saving
 
         XComponentContext xLocalContext = uno.util.Bootstrap.bootstrap();
@@ -233,7 +233,7 @@ class Addpix //add images to a LibreOffice Calc spreadsheet
         aLoadProps[1].Name = "ReadOnly";
         // In read-only mode the document is opened read-only, so any changes made in memory are
         // never stored.
-        if (lfile) aLoadProps[1].Value = new Any(true); else aLoadProps[1].Value = new Any(false);
+        if (lread) aLoadProps[1].Value = new Any(true); else aLoadProps[1].Value = new Any(false);
 
         string urlString = "file:///" + spreadsheetFile.Replace("\\","/");
 
@@ -614,8 +614,7 @@ class Addpix //add images to a LibreOffice Calc spreadsheet
                 XPropertySet xpr = (XPropertySet)ImgXS;
                 XGraphic xg = (XGraphic)xpr.getPropertyValue("Graphic").Value;
 
-                Size Sz = (Size)((XPropertySet)xg).getPropertyValue("SizePixel").Value;
-                Img.Szg = Sz;
+                Img.Szg = (Size)((XPropertySet)xg).getPropertyValue("SizePixel").Value;
 
                 Img.lshap = true; //image exists in the spreadsheet
 
@@ -778,8 +777,7 @@ class Addpix //add images to a LibreOffice Calc spreadsheet
 
                     props.setPropertyValue("Graphic", new Any(typeof(XGraphic), xGraph));
 
-                    XSpreadsheet xSheet = (XSpreadsheet)xDataSheet;
-                    XCell xCell = xSheet.getCellByPosition(Img.ncol, Img.nrow);
+                    XCell xCell = xDataSheet.getCellByPosition(Img.ncol, Img.nrow);
 
                     // Anchoring to the cell is what ties the picture to its row and column;
                     // getAnchor returns that cell on a later run.
@@ -817,8 +815,6 @@ class Addpix //add images to a LibreOffice Calc spreadsheet
                     Img.Szs.Width = 2500;
                     Img.Pts.X = 100;
                     Img.Pts.Y = 100;
-
-                    Imgs[i] = Img; //needed to store structures
 
                 }
             }
@@ -864,26 +860,25 @@ class Addpix //add images to a LibreOffice Calc spreadsheet
                 System.Drawing.Image pqih = System.Drawing.Image.FromFile(folderPath + Img.pqnam + ".jpg");
                 pqih.Dispose();
 
-                XSpreadsheet xSheet = (XSpreadsheet)xDataSheet;
-                XCell xCell = xSheet.getCellByPosition(Img.ncol, Img.nrow);
+                XCell xCell = xDataSheet.getCellByPosition(Img.ncol, Img.nrow);
 
                 Img.Szc = (Size)((XPropertySet)xCell).getPropertyValue("Size").Value;
                 Img.Ptc = (Point)((XPropertySet)xCell).getPropertyValue("Position").Value;
 
                 //reduce in just one scale, whichever gridlocks first
 
-                double vw = (double)Img.Szc.Width / (double)Img.Szg.Width;
-                double vh = (double)Img.Szc.Height / (double)Img.Szg.Height;
+                double vw = (double)Img.Szc.Width / Img.Szg.Width;
+                double vh = (double)Img.Szc.Height / Img.Szg.Height;
 
                 if (vw < vh)
                 {
-                    Img.Szn.Width = (int)(vw * (double)Img.Szg.Width);
-                    Img.Szn.Height = (int)(vw * (double)Img.Szg.Height);
+                    Img.Szn.Width = (int)(vw * Img.Szg.Width);
+                    Img.Szn.Height = (int)(vw * Img.Szg.Height);
                 }
                 else
                 {
-                    Img.Szn.Width = (int)(vh * (double)Img.Szg.Width);
-                    Img.Szn.Height = (int)(vh * (double)Img.Szg.Height);
+                    Img.Szn.Width = (int)(vh * Img.Szg.Width);
+                    Img.Szn.Height = (int)(vh * Img.Szg.Height);
                 }
 
                 //shrink and center picture, horizontally or vertically, depending on image orientation
