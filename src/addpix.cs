@@ -535,7 +535,7 @@ class Addpix //add images to a LibreOffice Calc spreadsheet
             //ready to read all updated images
 
             Console.Error.WriteLine("<reading " + xShapes.getCount() + " shapes>");
-            List<XShape> Imgju = new List<XShape>(); //duplicates to be deleted
+            List<XShape> Imgdups = new List<XShape>(); //duplicates to be deleted
 
             List<Img> Imgs = new List<Img>(); //pictures added
 
@@ -600,14 +600,14 @@ class Addpix //add images to a LibreOffice Calc spreadsheet
                         // Duplicates are only collected here and removed after the loop, because
                         // removing a shape while indexing xShapes would shift the indices still to
                         // be read.
-                        Imgju.Add(ImgXS);
+                        Imgdups.Add(ImgXS);
                         Console.WriteLine("  duplicate shape named '" + Img.pqnam + "'");
                         break;
                     }
 
                 //a duplicate is removed below and takes no further part
 
-                if (Imgju.Contains(ImgXS)) continue;
+                if (Imgdups.Contains(ImgXS)) continue;
 
                 //get the image's pixel size
 
@@ -626,13 +626,13 @@ class Addpix //add images to a LibreOffice Calc spreadsheet
             }
 
             //delete duplicates - REMOVE FROM THE SPREADSHEET!~
-            if (Imgju.Count > 0)
+            if (Imgdups.Count > 0)
             {
-                Console.WriteLine("<deleting " + Imgju.Count + " duplicate shapes>");
-                foreach (XShape Imgju2 in Imgju)
+                Console.WriteLine("<deleting " + Imgdups.Count + " duplicate shapes>");
+                foreach (XShape Imgdups2 in Imgdups)
                 {
-                    Console.WriteLine("  shape '" + ((XNamed)Imgju2).getName() + "' deleted");
-                    xShapes.remove(Imgju2);
+                    Console.WriteLine("  shape '" + ((XNamed)Imgdups2).getName() + "' deleted");
+                    xShapes.remove(Imgdups2);
 
                 }
                 lupdt = true;
@@ -647,18 +647,18 @@ class Addpix //add images to a LibreOffice Calc spreadsheet
             foreach (string pqfils2 in pqfils)
             {
 
-                bool lfont = false;
+                bool lfound = false;
 
                 //pqfils2 is not the path
 
                 foreach (Img Img2 in Imgs)
                     if (Img2.pqnam == pqfils2)
                     {
-                        lfont = true; //found it
+                        lfound = true; //found it
                         break;
                     }
 
-                if (lfont) continue;
+                if (lfound) continue;
 
                 //process image file that is not in the spreadsheet
 
