@@ -97,25 +97,25 @@ class Addpix //add images to a LibreOffice Calc spreadsheet
         for (int npar = 0; npar < ppqargs.Length; ++npar)
         {
             string partyp = ppqargs[npar].ToLower();
-            if (partyp.Length == 4 && partyp == "-del")
+            if (partyp == "-del")
             {
                 lclr = true;
                 continue;
             }
 
-            if (partyp.Length == 4 && partyp == "-rfr")
+            if (partyp == "-rfr")
             {
                 lrfr = true;
                 continue;
             }
 
-            if (partyp.Length == 4 && partyp == "-vrb")
+            if (partyp == "-vrb")
             {
                 lvrb = true;
                 continue;
             }
 
-            if (partyp.Length == 3 && partyp == "-ro")
+            if (partyp == "-ro")
             {
                 lread = true;
                 continue;
@@ -124,14 +124,14 @@ class Addpix //add images to a LibreOffice Calc spreadsheet
 
             //a parameter that requires text after it
 
-            if (partyp.Length == 4 && partyp == "-ssh" && npar + 1 < ppqargs.Length)
+            if (partyp == "-ssh" && npar + 1 < ppqargs.Length)
             {
                 spreadsheetFile = ppqargs[npar + 1];
                 ++npar;
                 continue;
             }
 
-            if (partyp.Length == 4 && partyp == "-img" && npar + 1 < ppqargs.Length)
+            if (partyp == "-img" && npar + 1 < ppqargs.Length)
             {
 
                 // Any trailing separators are trimmed and exactly one is added back, so file
@@ -143,7 +143,7 @@ class Addpix //add images to a LibreOffice Calc spreadsheet
                 continue;
             }
 
-            if (partyp.Length == 4 && partyp == "-snm" && npar + 1 < ppqargs.Length)
+            if (partyp == "-snm" && npar + 1 < ppqargs.Length)
             {
                 dataSheet = ppqargs[npar + 1];
                 ++npar;
